@@ -12,10 +12,10 @@ namespace Belrolin
 {
     public class MainForm : Form
     {
-        public const string BASE = "http://203.0.113.10";
-        const string API_HOME = BASE + "/api/app/home?steamid=";
-        const string API_LOGIN = BASE + "/api/voice/login";
-        const string API_VOICE = BASE + "/api/voice";
+        public static readonly string BASE = Environment.GetEnvironmentVariable("BELROLIN_BASE") ?? "http://203.0.113.10";
+        static readonly string API_HOME = BASE + "/api/app/home?steamid=";
+        static readonly string API_LOGIN = BASE + "/api/voice/login";
+        static readonly string API_VOICE = BASE + "/api/voice";
         // 资源包创意工坊：[模式ID, file_id...]
         static readonly string[][] WS_PACKS = new string[][] {
             new string[] { "man10", "3787486618" },

@@ -72,7 +72,7 @@ namespace Belrolin
             // uses the current value.
             if (key == "go") { F.LaunchGame(F.ModeAddress(Id)); return; }
             if (key == "site")
-            { try { System.Diagnostics.Process.Start("http://203.0.113.10/"); } catch { } }
+            { try { System.Diagnostics.Process.Start(MainForm.BASE + "/"); } catch { } }
         }
     }
 }
