@@ -21,9 +21,7 @@ namespace Belrolin {
             Shell(g);
             Ui.TxtL(g, "全部服务器", Ui.F(17, true), Ui.Txt, 28, 100);
             int on = 0;
-            // The online count checks only the first three modes, while the total shows
-            // F.ModeCount(), so the two numbers can cover different sets.
-            for (int i = 0; i < 3; i++) if (F.ModeOnline(i)) on++;
+            for (int i = 0; i < F.ModeCount(); i++) if (F.ModeOnline(i)) on++;
             Ui.TxtR(g, on + " / " + F.ModeCount() + " 个服务器在线 · 自动刷新", Ui.F(11.5f), Ui.Muted, Width - 28, 106, 420);
 
             // At most three cards are drawn, since the fixed 342 px width and 18 px gap allow only

@@ -357,7 +357,7 @@ namespace Belrolin
                             userName = S(user, "name");
                             balance = I(user, "balance");
                             string av = S(user, "avatar");
-                            if (av.Length > 0 && av != userAvatarUrl) LoadAvatar(BASE + av);
+                            if (av.Length > 0 && BASE + av != userAvatarUrl) LoadAvatar(BASE + av);
                             home.Invalidate();
                             mode.Invalidate();
                         }));
