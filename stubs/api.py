@@ -152,7 +152,7 @@ def home(steamid):
     modes = [{"id": i, "label": label, "desc": desc, "online": True, "map": m,
               "players": seated if i == "man10" else 0, "max": mx, "address": addr}
              for i, label, desc, m, mx, addr in MODES]
-    name, balance = USERS.get(steamid, ("玩家" + steamid[-4:], 0))
+    name, balance = USERS.get(steamid, (name_of(steamid), 0))
     return {"ok": True, "user": {"name": name, "balance": balance, "avatar": "/avatar.png"}, "modes": modes}
 
 
