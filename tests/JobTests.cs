@@ -77,9 +77,9 @@ namespace Belrolin.Tests
             Until(() => f.inRoom && f.mySeat >= 0, "entering the room and an automatic seat");
         }
 
-        void WebJoins()
+        static string WebJoins()
         {
-            Post("/api/voice/login", "{\"uid\":\"web1\",\"code\":\"" + WebSid + "\",\"client\":\"web\"}");
+            return Post("/api/voice/login", "{\"uid\":\"web1\",\"code\":\"" + WebSid + "\",\"client\":\"web\"}");
         }
 
         [Fact]
@@ -213,7 +213,7 @@ namespace Belrolin.Tests
             f.LeaveRoom(true);
             Assert.False(f.inRoom);
             Assert.Equal("HomePage", Shown());
-            Until(() => Post("/api/voice/login", "{\"uid\":\"web1\",\"code\":\"" + WebSid + "\",\"client\":\"web\"}").Contains("\"is_host\": true"), "the host to pass on");
+            Until(() => WebJoins().Contains("\"is_host\": true"), "the host to pass on");
         }
 
         [Fact]
