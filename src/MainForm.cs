@@ -630,7 +630,7 @@ namespace Belrolin
         public void DoStop()
         {
             if (!inRoom) return;
-            if (!isHostMe) { MessageBox.Show(this, "只有房主或管理员可以结束比赛。", "cynotec"); return; }
+            if (!isHostMe && !isAdminMe) { MessageBox.Show(this, "只有房主或管理员可以结束比赛。", "cynotec"); return; }
             if (MessageBox.Show(this, "结束比赛会解锁阵营并恢复常规设置，确定？", "cynotec", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
             string body = "{\"action\":\"stop\",\"uid\":\"" + token + "\"}";
             PostRoom(body, "比赛已结束，阵营已解锁");
@@ -734,7 +734,7 @@ namespace Belrolin
         public void DoStart()
         {
             if (!inRoom) return;
-            if (!isHostMe) { MessageBox.Show(this, "只有房主或管理员可以开始比赛。", "cynotec"); return; }
+            if (!isHostMe && !isAdminMe) { MessageBox.Show(this, "只有房主或管理员可以开始比赛。", "cynotec"); return; }
             if (MessageBox.Show(this, "开始比赛会把当前分队下发到服务器并锁定阵营，确定？", "cynotec", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
             string body = "{\"action\":\"start\",\"uid\":\"" + token + "\"}";
             System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _)

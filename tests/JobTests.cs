@@ -198,6 +198,19 @@ namespace Belrolin.Tests
         }
 
         [Fact]
+        public void AnAdminWhoIsNotTheHostStartsAndStopsTheMatch()
+        {
+            WebJoins();
+            typeof(MainForm).GetField("steamId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, "76561198000000009");
+            Enter();
+            Assert.True(f.isAdminMe && !f.isHostMe);
+            f.DoStart();
+            Until(() => f.matchLive, "the live match");
+            f.DoStop();
+            Until(() => !f.matchLive, "the stopped match");
+        }
+
+        [Fact]
         public void JoiningTheRoomsServer()
         {
             Enter();
