@@ -382,9 +382,11 @@ namespace Belrolin
                         byte[] data = wc.DownloadData(url);
                         using (MemoryStream ms = new MemoryStream(data))
                         {
-                            Image img = Image.FromStream(ms);
+                            Image img;
+                            using (Image tmp = Image.FromStream(ms)) img = new Bitmap(tmp);
                             BeginInvoke(new Action(delegate
                             {
+                                if (avatar != null) avatar.Dispose();
                                 avatar = img;
                                 home.Invalidate();
                                 room.Invalidate();
