@@ -36,6 +36,7 @@ namespace Belrolin {
                 using (GraphicsPath p = Ui.Round(r, 18)) g.SetClip(p);
                 g.DrawImage(bmp, r);
                 g.Clip = clip;
+                clip.Dispose();
             }
         }
         private static Bitmap LoadCover(string id) {
@@ -90,7 +91,7 @@ namespace Belrolin {
                             Ui.TxtL(g, "满十开打 · 10 人齐即正式比赛", Ui.F(12), Color.FromArgb(190,255,255,255), r.X + 24, r.Bottom - 44);
                         }
                     }
-                } finally { g.Clip = oldClip; }
+                } finally { g.Clip = oldClip; oldClip.Dispose(); }
             }
             return true;
         }
@@ -158,6 +159,7 @@ namespace Belrolin {
             using (LinearGradientBrush vig = new LinearGradientBrush(new Rectangle(r.X, r.Bottom - (int)(70*u), r.Width, (int)(70*u)), Color.FromArgb(0,8,12,20), Color.FromArgb(120,8,12,20), 90f))
                 g.FillRectangle(vig, r.X, r.Bottom - (int)(70*u), r.Width, (int)(70*u));
             g.Clip = oldClip;
+            oldClip.Dispose();
         }
         private static void T(Graphics g, Rectangle r, string s, float px, float x, float y, Color c) {
             float u = r.Width / 640f;

@@ -95,7 +95,7 @@ namespace Belrolin
             {
                 // The previous clip is restored so the circular clip does not cut off whatever is
                 // drawn after the avatar.
-                using (var m = new GraphicsPath()) { m.AddEllipse(r); var oldc = g.Clip; g.SetClip(m); g.DrawImage(F.avatar, r); g.Clip = oldc; }
+                using (var m = new GraphicsPath()) { m.AddEllipse(r); var oldc = g.Clip; g.SetClip(m); g.DrawImage(F.avatar, r); g.Clip = oldc; oldc.Dispose(); }
             }
             else
             {
