@@ -10,8 +10,8 @@ namespace Belrolin {
 
         private Rectangle CardRect(int i) {
             int cw = 342, gap = 18, y = 136;
-            // A hovered card is drawn 3 px higher. Hit testing uses the same rectangle, so the hit
-            // area moves along with it.
+            // A hovered card is drawn 3 px higher; its hit area keeps the 3 px below it (see AddHit
+            // in OnPaint), so the hover is not lost under a resting cursor.
             if (Hover == "card:" + F.ModeId(i)) y -= 3;
             return new Rectangle(28 + i * (cw + gap), y, cw, 470);
         }
@@ -57,7 +57,7 @@ namespace Belrolin {
                 Ui.TxtR(g, act, Ui.F(12, true), h ? Ui.Orange : Color.FromArgb(120, 138, 165), r.Right - 18, r.Bottom - 40, 200);
                 // The hit key embeds the mode id after the "card:" prefix; OnHit removes those 5
                 // characters to recover it.
-                AddHit("card:" + F.ModeId(i), r);
+                AddHit("card:" + F.ModeId(i), h ? new Rectangle(r.X, r.Y, r.Width, r.Height + 3) : r);
             }
         }
 
