@@ -22,7 +22,7 @@ namespace Belrolin
             new string[] { "hextech", "3839570646" },
             new string[] { "ze", "3807163504", "3793406382" },
         };
-        static readonly System.Collections.Generic.HashSet<string> wsOpened = new System.Collections.Generic.HashSet<string>();
+        static readonly HashSet<string> wsOpened = new HashSet<string>();
 
         string steamId = "";
         string token;
@@ -344,8 +344,7 @@ namespace Belrolin
             {
                 try
                 {
-                    string body = HttpGet(API_HOME + Uri.EscapeDataString(sid));
-                    Dictionary<string, object> d = Parse(body);
+                    Dictionary<string, object> d = Parse(HttpGet(API_HOME + Uri.EscapeDataString(sid)));
                     if (d != null && B(d, "ok"))
                     {
                         Dictionary<string, object> user = D(V(d, "user"));
@@ -576,8 +575,7 @@ namespace Belrolin
             if (specMax == 0) specMax = 6;
             Dictionary<string, object> m = D(V(d, "match"));
             matchLive = B(m, "live");
-            string issued = I(m, "issued") + "";
-            matchText = matchLive ? ("对局已开始 · 已下发 " + issued + " 人") : "比赛未开始";
+            matchText = matchLive ? ("对局已开始 · 已下发 " + I(m, "issued") + " 人") : "比赛未开始";
             roomState = (matchLive ? "对局已开始 · " : "房间中 · ") + (mySeat >= 0 ? ((mySeat + 1) + " 号麦") : "观战");
             room.Invalidate();
         }
@@ -655,9 +653,7 @@ namespace Belrolin
                 if (name.Length == 0) name = "玩家";
                 string label = name + "  …" + (sst.Length > 4 ? sst.Substring(sst.Length - 4) : sst);
                 ToolStripMenuItem mi = new ToolStripMenuItem(label);
-                int seatCopy = seat;
-                string uidCopy = suid;
-                mi.Click += (a, b) => FillSeat(seatCopy, uidCopy);
+                mi.Click += (a, b) => FillSeat(seat, suid);
                 cm.Items.Add(mi);
                 n++;
             }
